@@ -61,9 +61,9 @@ namespace qualeza.software
 		}
 		
 		public int CurrentNumberOfPage{
-			// Integer division plus one, so 100 items at 50 per page gives 3 pages, and an empty
-			// list still gives 1 page.
-			get{ return Items.Count / MaxImages + 1; }
+			// Rounds up, so 100 items at 50 per page gives 2 pages, and an empty list still gives
+			// 1 page.
+			get{ return ( Items.Count - 1 ) / MaxImages + 1; }
 		}
 
 		public Size ImageSize{
@@ -322,6 +322,12 @@ namespace qualeza.software
         
 		private void SetTitle()
 		{
+			// Mono's window may be touched from its own thread only: a search or page loader
+			// thread hands the call over and goes on.
+			if( InvokeRequired ){
+				BeginInvoke( new MethodInvoker( SetTitle ) );
+				return;
+			}
 			this.Text = "YViewer - " + Items.Count + " images ( " + CurrentPage + " / " + CurrentNumberOfPage + " )";
 			try{
 				// The thread can be null during closing, so the check is guarded.
@@ -365,6 +371,11 @@ namespace qualeza.software
 
 		private void UpdateCurrentPage()
 		{
+			// Handed over to the window's thread as SetTitle is.
+			if( InvokeRequired ){
+				BeginInvoke( new MethodInvoker( UpdateCurrentPage ) );
+				return;
+			}
 			try{
 				// Walks one page of Items; past the last item the indexer throws and the catch
 				// ends the loop, which is how a short last page stops.
@@ -391,6 +402,7 @@ namespace qualeza.software
 				// are skipped.
 				if( item.ImageIndex == -1 )
 				{
+					gra.Clear(Color.White);
 					try
 					{
 						Image img = Image.FromFile( item.Text );
@@ -405,12 +417,11 @@ namespace qualeza.software
 							width = img.Size.Width * ImageSize.Height / img.Size.Height;
 							height = ImageSize.Height;
 						}
-						gra.Clear(Color.White);
 						gra.DrawImage( img , ( ImageSize.Width - width ) / 2, ( ImageSize.Height - height ) /2 , width , height );
 					}
 					catch{}
 					// Reached even when loading or drawing failed, so every item gets an index; a
-					// failed file reuses whatever thumImg last held.
+					// failed file keeps the blank thumbnail.
 					item.ImageIndex = imageList.Images.Add( thumImg , Color.Transparent );
 				}
 			}
@@ -499,6 +510,9 @@ namespace qualeza.software
 			// have an object to test before any search has run.
 			ImageSearchThread = new Thread( new ThreadStart( SearchImageFile ) );
 			ListViewUploadThread = new Thread( new ThreadStart( UpdateCurrentPage ) );
+			// The image list copies thumImg on each Add only once its handle exists, so the handle
+			// is made before any thread adds to it.
+			IntPtr imageListHandle = imageList.Handle;
 			// Loading MaxImages and ImageSize runs their setters, which may start the loader and
 			// restart the search.
 			LoadSetting();
