@@ -63,7 +63,7 @@ namespace qualeza.software
 		public int CurrentNumberOfPage{
 			// Rounds up, so 100 items at 50 per page gives 2 pages, and an empty list still gives
 			// 1 page.
-			get{ return ( Items.Count - 1 ) / MaxImages + 1; }
+			get{ return Items.Count == 0 ? 1 : ( Items.Count - 1 ) / MaxImages + 1; }
 		}
 
 		public Size ImageSize{
@@ -322,12 +322,6 @@ namespace qualeza.software
         
 		private void SetTitle()
 		{
-			// Mono's window may be touched from its own thread only: a search or page loader
-			// thread hands the call over and goes on.
-			if( InvokeRequired ){
-				BeginInvoke( new MethodInvoker( SetTitle ) );
-				return;
-			}
 			this.Text = "YViewer - " + Items.Count + " images ( " + CurrentPage + " / " + CurrentNumberOfPage + " )";
 			try{
 				// The thread can be null during closing, so the check is guarded.
@@ -341,7 +335,14 @@ namespace qualeza.software
 		private string CurrentSearchingFolder;
 		private void SearchImageFile()
 		{
-			string[] files = Directory.GetFiles( CurrentSearchingFolder );
+			string[] files;
+			try{
+				files = Directory.GetFiles( CurrentSearchingFolder );
+			}
+			catch( UnauthorizedAccessException ){
+				// A folder the user may not read is skipped and the search goes on.
+				return;
+			}
 			int index;
 			foreach( string file in files )
 			{
@@ -350,9 +351,9 @@ namespace qualeza.software
 				if( file.ToLower().EndsWith(".jpg") || file.ToLower().EndsWith(".jpeg") || file.ToLower().EndsWith(".gif") )
 				{
 					index = Items.Add( new ListViewItem( file ) );
-					// Raised on the search thread; MainFormItemAdded then runs there too, not on
-					// the UI thread.
-					ItemAdded.Invoke( index );
+					// Handed to the window's thread, where MainFormItemAdded may touch the
+					// controls; the search thread goes on without waiting.
+					BeginInvoke( ItemAdded, new object[]{ index } );
 				}
 			}
 			if( Subfolder )
@@ -371,7 +372,7 @@ namespace qualeza.software
 
 		private void UpdateCurrentPage()
 		{
-			// Handed over to the window's thread as SetTitle is.
+			// The page loader thread hands the call over to the window's thread.
 			if( InvokeRequired ){
 				BeginInvoke( new MethodInvoker( UpdateCurrentPage ) );
 				return;
@@ -418,6 +419,7 @@ namespace qualeza.software
 							height = ImageSize.Height;
 						}
 						gra.DrawImage( img , ( ImageSize.Width - width ) / 2, ( ImageSize.Height - height ) /2 , width , height );
+						img.Dispose();
 					}
 					catch{}
 					// Reached even when loading or drawing failed, so every item gets an index; a
@@ -425,6 +427,8 @@ namespace qualeza.software
 					item.ImageIndex = imageList.Images.Add( thumImg , Color.Transparent );
 				}
 			}
+			gra.Dispose();
+			thumImg.Dispose();
 			GC.Collect();
 		}
 
@@ -511,7 +515,7 @@ namespace qualeza.software
 			ImageSearchThread = new Thread( new ThreadStart( SearchImageFile ) );
 			ListViewUploadThread = new Thread( new ThreadStart( UpdateCurrentPage ) );
 			// The image list copies thumImg on each Add only once its handle exists, so the handle
-			// is made before any thread adds to it.
+			// is made before the first thumbnail is added.
 			IntPtr imageListHandle = imageList.Handle;
 			// Loading MaxImages and ImageSize runs their setters, which may start the loader and
 			// restart the search.

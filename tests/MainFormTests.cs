@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -50,8 +51,22 @@ namespace qualeza.software
 		public void EnterSearchesTheTypedFolderAndIgnoresAMissingOne()
 		{
 			string images = Images( "a.jpg", "b.JPEG", "c.gif", "e.txt", "sub/d.jpg" );
-			Search( images );
+			int offThread = 0;
+			form.ItemAdded += delegate{ offThread += form.InvokeRequired ? 1 : 0; };
+			// A folder the user may not read is skipped. Root reads any folder, so the window's
+			// thread, whose file rights the search thread takes, searches as another user.
+			string locked = Path.Combine( images, "locked" );
+			Directory.CreateDirectory( locked );
+			Process.Start( "chmod", "000 " + locked ).WaitForExit();
+			setfsuid( 65534 );
+			try{
+				Search( images );
+			}finally{
+				setfsuid( 0 );
+				Process.Start( "chmod", "700 " + locked ).WaitForExit();
+			}
 			StringAssert.Contains( " - 4 images ( 1 / 1 )", form.Text );
+			Assert.AreEqual( 0, offThread, "ItemAdded was raised off the window's thread" );
 			Assert.AreEqual( 4, List.Items.Count );
 
 			Search( Path.Combine( images, "missing" ) );
@@ -125,10 +140,11 @@ namespace qualeza.software
 		public void StopEndsARunningSearch()
 		{
 			string images = Images( "a.jpg" );
-			for( int n = 0 ; n < 400 ; n++ ){
+			// Enough files that the search outlasts the few milliseconds the window's thread may
+			// wait for the processor after starting it.
+			for( int n = 0 ; n < 4000 ; n++ ){
 				File.Copy( Path.Combine( images, "a.jpg" ), Path.Combine( images, n + ".jpg" ) );
 			}
-			form.MaxImages = 1000;
 			Find<TextBox>( "textBoxFolder" ).Text = images;
 			Key( Find<TextBox>( "textBoxFolder" ), Keys.Enter );
 			Find<Button>( "buttonStop" ).PerformClick();
@@ -136,9 +152,9 @@ namespace qualeza.software
 			int stopped = Count();
 			Thread.Sleep( 300 );
 			Application.DoEvents();
-			Assert.Less( stopped, 401 );
+			Assert.Less( stopped, 4001 );
 			Assert.AreEqual( stopped, Count(), "the search went on" );
-			StringAssert.EndsWith( " images ( 1 / 1 )", form.Text );
+			StringAssert.EndsWith( " images ( 1 / " + form.CurrentNumberOfPage + " )", form.Text );
 		}
 
 		[Test]
@@ -248,6 +264,7 @@ namespace qualeza.software
 		[Test]
 		public void PagesRoundUpAndThumbnailsFitCentredOnWhite()
 		{
+			form.MaxImages = 1;
 			Assert.AreEqual( 1, form.CurrentNumberOfPage );
 			form.MaxImages = 3;
 			// The folder's own files come before those of sub, so page 1 holds these three, all
@@ -274,6 +291,9 @@ namespace qualeza.software
 			Assert.IsTrue( shown );
 			Assert.AreEqual( new Size( 100, 75 ), form.ImageSize );
 		}
+
+		[DllImport( "libc" )]
+		private static extern int setfsuid( int uid );
 
 		private static MainForm Start()
 		{
