@@ -15,7 +15,7 @@ namespace qualeza.software
 		public event ItemAddedEventHandler ItemAdded;
 
 		private Thread ImageSearchThread;
-		private Thread ListViewUploadThread;
+		private Thread ListViewUpdateThread;
 		private ArrayList Items = new ArrayList();
 		
 		private string pSelectedFolder = "";
@@ -52,11 +52,11 @@ namespace qualeza.software
 				listView.Clear();
 				SetTitle();
                 
-				if( ListViewUploadThread.ThreadState == ThreadState.Running   ){
-					ListViewUploadThread.Abort();
+				if( ListViewUpdateThread.ThreadState == ThreadState.Running   ){
+					ListViewUpdateThread.Abort();
 				}
-				ListViewUploadThread = new Thread( new ThreadStart( UpdateCurrentPage ) );
-				ListViewUploadThread.Start();
+				ListViewUpdateThread = new Thread( new ThreadStart( UpdateCurrentPage ) );
+				ListViewUpdateThread.Start();
 			}
 		}
 		
@@ -513,7 +513,7 @@ namespace qualeza.software
 			// Both threads are created unstarted here so the ThreadState checks in the setters
 			// have an object to test before any search has run.
 			ImageSearchThread = new Thread( new ThreadStart( SearchImageFile ) );
-			ListViewUploadThread = new Thread( new ThreadStart( UpdateCurrentPage ) );
+			ListViewUpdateThread = new Thread( new ThreadStart( UpdateCurrentPage ) );
 			// The image list copies thumImg on each Add only once its handle exists, so the handle
 			// is made before the first thumbnail is added.
 			IntPtr imageListHandle = imageList.Handle;
@@ -526,7 +526,7 @@ namespace qualeza.software
 		private void MainFormClosing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			try{ ImageSearchThread.Abort(); }finally{ ImageSearchThread = null; }
-			try{ ListViewUploadThread.Abort(); }finally{ ListViewUploadThread = null; }
+			try{ ListViewUpdateThread.Abort(); }finally{ ListViewUpdateThread = null; }
 			SaveSetting();
 		}
 

@@ -386,7 +386,7 @@ namespace qualeza.software
 		// and the window has done what they handed it.
 		private void Settle()
 		{
-			WaitUntil( () => Idle( "ImageSearchThread" ) && Idle( "ListViewUploadThread" ) );
+			WaitUntil( () => Idle( "ImageSearchThread" ) && Idle( "ListViewUpdateThread" ) );
 			Application.DoEvents();
 		}
 
