@@ -304,7 +304,7 @@ namespace qualeza.software
 				this.WindowState = (FormWindowState)rsc.GetObject("WindowState");
 				rsc.Close();
 			}
-			catch{};
+			catch{}
 		}
 
 		private void SaveSetting()
@@ -480,8 +480,7 @@ namespace qualeza.software
 			dialog.ImageSize = ImageSize;
 			dialog.MaxImages = MaxImages;
 			dialog.Subfolder = Subfolder;
-			DialogResult ret = dialog.ShowDialog();
-			if( ret == DialogResult.OK )
+			if( dialog.ShowDialog() == DialogResult.OK )
 			{
 				ImageSize = dialog.ImageSize;
 				MaxImages = dialog.MaxImages;
@@ -494,8 +493,7 @@ namespace qualeza.software
 			FolderBrowserDialog dialog = new FolderBrowserDialog();
 			dialog.SelectedPath = textBoxFolder.Text;
 			dialog.Description = "Select Folder";
-			DialogResult ret = dialog.ShowDialog();
-			if( ret == DialogResult.OK ){
+			if( dialog.ShowDialog() == DialogResult.OK ){
 				textBoxFolder.Text = dialog.SelectedPath;
 				SelectedFolder = dialog.SelectedPath;
 			}
